@@ -13,7 +13,11 @@ namespace EvraNex.Launcher.Services;
 /// </summary>
 public sealed class ApiService : IDisposable
 {
-    private const string UrlApi = "https://api-jeux.example/api-launcher/";
+    private static string UrlApi =>
+        Environment.GetEnvironmentVariable("LAUNCHER_URL_API") ?? "https://api-jeux.example/api-launcher/";
+
+    private static string UrlBoutique =>
+        Environment.GetEnvironmentVariable("LAUNCHER_URL_BOUTIQUE") ?? "https://boutique-jeux.example/";
 
     private readonly HttpClient _httpClient;
     private readonly JsonSerializerOptions _optionsJson;
@@ -207,10 +211,10 @@ public sealed class ApiService : IDisposable
             plateforme_id = plateformeId
         };
 
-        // An absolute URL overrides BaseAddress, so this request goes to a different host than the
-        // other endpoints.
+        // An absolute URL overrides BaseAddress, so this request goes to the shop's base rather
+        // than the API's.
         return await PostAsync<PreparationAchat>(
-            "https://boutique-jeux.example/preparer-achat.php",
+            UrlBoutique + "preparer-achat.php",
             donnees,
             token,
             cancellationToken);

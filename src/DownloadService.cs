@@ -14,7 +14,9 @@ namespace EvraNex.Launcher.Services;
 /// </summary>
 public sealed class DownloadService : IDisposable
 {
-    private const string UrlTelechargement = "https://boutique-jeux.example/telecharger-launcher.php";
+    private static string UrlTelechargement =>
+        (Environment.GetEnvironmentVariable("LAUNCHER_URL_BOUTIQUE") ?? "https://boutique-jeux.example/")
+        + "telecharger-launcher.php";
 
     /// <summary>
     /// Délai maximal sans réception d'aucun octet.

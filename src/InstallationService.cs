@@ -124,6 +124,7 @@ public static class InstallationService
             if (!Directory.Exists(dossierTemporaire)
                 || Directory.GetFileSystemEntries(dossierTemporaire).Length == 0)
             {
+                SupprimerDossier(dossierTemporaire);
                 return ResultatInstallation.Echec(
                     "L'installation extraite est vide.");
             }
