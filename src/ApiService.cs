@@ -16,7 +16,7 @@ public sealed class ApiService : IDisposable
     private static string UrlApi =>
         Environment.GetEnvironmentVariable("LAUNCHER_URL_API") ?? "https://api-jeux.example/api-launcher/";
 
-    private static string UrlBoutique =>
+    internal static string UrlBoutique =>
         Environment.GetEnvironmentVariable("LAUNCHER_URL_BOUTIQUE") ?? "https://boutique-jeux.example/";
 
     private readonly HttpClient _httpClient;

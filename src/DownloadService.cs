@@ -14,9 +14,7 @@ namespace EvraNex.Launcher.Services;
 /// </summary>
 public sealed class DownloadService : IDisposable
 {
-    private static string UrlTelechargement =>
-        (Environment.GetEnvironmentVariable("LAUNCHER_URL_BOUTIQUE") ?? "https://boutique-jeux.example/")
-        + "telecharger-launcher.php";
+    private static string UrlTelechargement => ApiService.UrlBoutique + "telecharger-launcher.php";
 
     /// <summary>
     /// Délai maximal sans réception d'aucun octet.
