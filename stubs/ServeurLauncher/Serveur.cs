@@ -46,7 +46,9 @@ public static class Serveur
         var zips = donnees.Plateformes.ToDictionary(
             plateforme => plateforme.Id,
             plateforme => Zipper(Path.Combine(dossierDonnees, plateforme.Dossier)));
+        var hashes = zips.ToDictionary(zip => zip.Key, zip => Convert.ToHexStringLower(SHA256.HashData(zip.Value)));
         var installateur = await File.ReadAllBytesAsync(Path.Combine(dossierDonnees, donnees.Launcher.Fichier));
+        var hashInstallateur = Convert.ToHexStringLower(SHA256.HashData(installateur));
         var nomInstallateur = Path.GetFileName(donnees.Launcher.Fichier);
 
         var certificat = CreerCertificat();
@@ -136,7 +138,7 @@ public static class Serveur
             {
                 ticket,
                 nom_fichier = $"{plateforme.Slug}-{plateforme.Version}.zip",
-                hash_sha256 = Convert.ToHexStringLower(SHA256.HashData(zips[plateforme.Id])),
+                hash_sha256 = hashes[plateforme.Id],
                 version = plateforme.Version
             });
         });
@@ -147,7 +149,7 @@ public static class Serveur
                 version = donnees.Launcher.Version,
                 url_telechargement = $"https://{requete.Host}/launcher/{nomInstallateur}",
                 nom_fichier = nomInstallateur,
-                hash_sha256 = Convert.ToHexStringLower(SHA256.HashData(installateur))
+                hash_sha256 = hashInstallateur
             }));
 
         app.MapPost("/preparer-achat.php", (HttpRequest requete, JsonElement corps) =>
