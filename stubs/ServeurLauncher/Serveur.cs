@@ -237,7 +237,9 @@ public static class Serveur
     private static X509Certificate2 CreerCertificat()
     {
         using var cle = RSA.Create(2048);
-        var demande = new CertificateRequest("CN=localhost", cle, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        // Not CN=localhost: a system's own self-signed certificate of that name (Debian's snakeoil)
+        // keeps a trusted one of the same name from being found.
+        var demande = new CertificateRequest("CN=ServeurLauncher", cle, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 
         var noms = new SubjectAlternativeNameBuilder();
         noms.AddDnsName("localhost");
