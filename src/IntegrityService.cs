@@ -28,10 +28,10 @@ public static class IntegrityService
                 "Le fichier téléchargé est introuvable.");
         }
 
-        // 64 characters is the hex length of a 32-byte SHA-256 digest; content is not checked as
-        // hex here.
+        // 64 characters, spaces around aside, is the hex length of a 32-byte SHA-256 digest;
+        // content is not checked as hex here.
         if (string.IsNullOrWhiteSpace(hashAttendu)
-            || hashAttendu.Length != 64)
+            || hashAttendu.Trim().Length != 64)
         {
             return ResultatIntegrite.Echec(
                 "L'empreinte SHA-256 fournie par le serveur est invalide.");

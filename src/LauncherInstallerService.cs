@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -91,7 +92,7 @@ public sealed class LauncherInstallerService : IDisposable
             }
 
             if (string.IsNullOrWhiteSpace(hashSha256)
-                || hashSha256.Length != 64)
+                || hashSha256.Trim().Length != 64)
             {
                 return ResultatMiseAJourLauncher.Erreur(
                     "L'empreinte SHA-256 de l'installateur est invalide.");
@@ -241,7 +242,8 @@ public sealed class LauncherInstallerService : IDisposable
             return ResultatMiseAJourLauncher.Reussi(
                 fichierDestination);
         }
-        catch (OperationCanceledException)
+        // Only the caller's cancel is one; the client's ten-minute timeout is an error below.
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             // fichierDestination is null when the failure happens before the path is chosen, so
             // nothing is deleted.
@@ -273,15 +275,23 @@ public sealed class LauncherInstallerService : IDisposable
             return false;
         }
 
-        // UseShellExecute lets the shell start the executable; a null process reports failure.
-        var processus = Process.Start(
-            new ProcessStartInfo
-            {
-                FileName = fichierInstallateur,
-                UseShellExecute = true
-            });
+        // UseShellExecute lets the shell start the executable; a null process, a declined
+        // elevation or a file that cannot start reports failure.
+        try
+        {
+            var processus = Process.Start(
+                new ProcessStartInfo
+                {
+                    FileName = fichierInstallateur,
+                    UseShellExecute = true
+                });
 
-        return processus is not null;
+            return processus is not null;
+        }
+        catch (Win32Exception)
+        {
+            return false;
+        }
     }
 
     private static void SupprimerSiPresent(string chemin)
