@@ -72,8 +72,7 @@ public sealed class DownloadService : IDisposable
              */
             if (File.Exists(fichierTemporaire))
             {
-                var informationsTemporaire = new FileInfo(fichierTemporaire);
-                octetsDejaPresents = informationsTemporaire.Length;
+                octetsDejaPresents = new FileInfo(fichierTemporaire).Length;
             }
 
             var url = UrlTelechargement + "?ticket=" + Uri.EscapeDataString(ticket);
@@ -341,7 +340,7 @@ public class ProgressionTelechargement
                 return null;
             }
 
-            return (double)OctetsTelecharges / (double)OctetsTotaux.Value * 100.0;
+            return (double)OctetsTelecharges / OctetsTotaux.Value * 100.0;
         }
     }
 
