@@ -139,7 +139,7 @@ public sealed class LauncherInstallerService : IDisposable
             if (!reponse.IsSuccessStatusCode)
             {
                 return ResultatMiseAJourLauncher.Erreur(
-                    $"Le téléchargement a échoué " +
+                    "Le téléchargement a échoué " +
                     $"({(int)reponse.StatusCode}).");
             }
 
